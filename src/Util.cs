@@ -281,7 +281,7 @@ namespace ChipEncoding
         /// <param name="multipleOf">Pad to the nearest multiple of</param>
         /// <param name="paddingValues">Padding values; they are used in order and the last value is repeated for any remaining padding bytes; if none are given, zeros are used</param>
         /// <returns></returns>
-        public static byte[] PadToNearestMultipleOf(IEnumerable<byte> bytes, int multipleOf, params byte[] paddingValues)
+        public static byte[] PadToNearestMultipleOf(this IEnumerable<byte> bytes, int multipleOf, params byte[] paddingValues)
         {
             // Determine how much to pad
             var paddingCount = (multipleOf - bytes .Count() % multipleOf) % multipleOf;
@@ -356,7 +356,7 @@ namespace ChipEncoding
         /// <param name="first">First byte array</param>
         /// <param name="second">Second byte array</param>
         /// <returns></returns>
-        public static byte[] XorBytes(IEnumerable<byte> first, IEnumerable<byte> second)
+        public static byte[] XorBytes(this IEnumerable<byte> first, IEnumerable<byte> second)
         {
             // Ensure both arrays have equal length
             var firstLength = first .Count();

@@ -15,7 +15,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using ChipEncoding.Cards.MifareClassic;
-using ChipEncoding.NativeCalls.WinSCard;
+using static ChipEncoding.NativeCalls.WinSCard;
 using Native = ChipEncoding.NativeCalls.Native;
 using WinSmCrd = ChipEncoding.NativeCalls.WinSmCrd;
 
@@ -187,8 +187,8 @@ namespace ChipEncoding.CardReaders
         public virtual TResponse TransmitData<TResponse>(IntPtr cardHandle, IntPtr context, IEnumerable<byte> data, bool ignoreSession = false) where TResponse : IResponse, new()
         {
             // cbPciLength 8 is the size of the two 32-bit fields of SCARD_IO_REQUEST.
-            var ioSendRequest = new SCARD_IO_REQUEST { dwProtocol = (int) Protocol.SCARD_PROTOCOL_UNDEFINED, cbPciLength = 8 };
-            var ioReceiveRequest = new SCARD_IO_REQUEST { dwProtocol = (int) Protocol.SCARD_PROTOCOL_UNDEFINED, cbPciLength = 8 };
+            var ioSendRequest = new SCARD_IO_REQUEST { dwProtocol = (int) NativeCalls.WinSCard.Protocol.SCARD_PROTOCOL_UNDEFINED, cbPciLength = 8 };
+            var ioReceiveRequest = new SCARD_IO_REQUEST { dwProtocol = (int) NativeCalls.WinSCard.Protocol.SCARD_PROTOCOL_UNDEFINED, cbPciLength = 8 };
             var sendBuffer = data.ToArray();
             var sendSize = (uint)sendBuffer.Length;
             // Replies longer than 1024 bytes cannot be received.

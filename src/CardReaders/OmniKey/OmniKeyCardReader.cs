@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ChipEncoding.Cards.MifareClassic;
 using ChipEncoding.CardReaders.SCM;
-using ChipEncoding.NativeCalls.WinSCard;
+using static ChipEncoding.NativeCalls.WinSCard;
 using Native = ChipEncoding.NativeCalls.Native;
 
 namespace ChipEncoding.CardReaders.OmniKey

@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ChipEncoding.Cards.MifareClassic;
-using ChipEncoding.NativeCalls.WinSCard;
+using static ChipEncoding.NativeCalls.WinSCard;
 using Native = ChipEncoding.NativeCalls.Native;
 
 namespace ChipEncoding.CardReaders.SCM

@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using ChipEncoding.NativeCalls.Native;
+using static ChipEncoding.NativeCalls.Native;
 using ChipEncoding.Cards.MifareClassic;
 
 
@@ -62,19 +62,19 @@ namespace ChipEncoding.CardReaders.SpringCard {
             // data consists of a tlv with a byte[2] value which is the block number followed by key type/ blank flag
             var loadKeyData = new byte[] { 0x01, 0x00, absoluteBlockNumber, (byte)(0x60 + keyType), 0x00, };
 
-            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.GENERAL_AUTHENTICATE, 0x00, 0x00, loadKeyData);
+            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.AUTHENTICATE, 0x00, 0x00, loadKeyData);
             return TranslateResponse(response);
         }
 
         public override MifareClassicResponse ReadDataFromCard(IntPtr cardHandle, IntPtr context, byte absoluteBlockNumber, byte readSize) {
             // The absolute block number travels as a single byte, so only blocks 0–255 can be
             // addressed this way.
-            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.READ_BINARY, 0x00, absoluteBlockNumber, readSize: readSize);
+            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.READ_BINARY, 0x00, absoluteBlockNumber, responseSize: readSize);
             return TranslateResponse(response);
         }
 
         public override MifareClassicResponse WriteDataToCard(IntPtr cardHandle, IntPtr context, byte absoluteBlockNumber, IEnumerable<byte> data) {
-            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.UPDATE_BINARY, 0x00, absoluteBlockNumber, data);
+            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.WRITE_BINARY, 0x00, absoluteBlockNumber, data);
             return TranslateResponse(response);
         }
 
