@@ -16,6 +16,14 @@ namespace ChipEncoding.Stubs
         }
 
         /// <summary>
+        /// The UID that the reader reads at anticollision.
+        /// </summary>
+        public virtual byte[] AnticollisionUID
+        {
+            get { return UID; }
+        }
+
+        /// <summary>
         /// Returns the card's reply to a command, or null when the card gives no answer.
         /// </summary>
         public virtual byte[] Transmit(byte[] command)

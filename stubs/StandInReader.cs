@@ -92,7 +92,7 @@ namespace ChipEncoding.Stubs
             switch (instruction)
             {
                 case 0xCA:
-                    return card == null ? Status(NoCard) : Reply(card.UID, Success);
+                    return card == null ? Status(NoCard) : Reply(card.AnticollisionUID, Success);
                 case 0x82:
                     return LoadKey(p1, p2, data);
                 case 0x86:

@@ -104,7 +104,7 @@ namespace ChipEncoding.Tests
         {
             IntPtr cardHandle;
             var reader = Connect(OmniKeyName, new MifareClassicCard(Uid), out cardHandle);
-            var sent = RecordTransmittedCommands();
+            var sent = RecordTransmittedCommands().Transmitted;
 
             reader.OpenGenericSession(cardHandle, Context);
             Assert.True(reader.IsSessionOpen);

@@ -56,28 +56,51 @@ namespace ChipEncoding.Tests
         }
 
         /// <summary>
-        /// Replaces Native.WinSCard with a proxy of the stand-in that keeps every APDU sent.
+        /// Replaces Native.WinSCard with a proxy of the stand-in that keeps every APDU sent, and can
+        /// corrupt the next command or reply on the way.
         /// </summary>
-        protected List<byte[]> RecordTransmittedCommands()
+        protected RecordingProxy RecordTransmittedCommands()
         {
             var proxy = DispatchProxy.Create<IWinSCard, RecordingProxy>();
             ((RecordingProxy)(object)proxy).Target = StandIn;
             Native.WinSCard = proxy;
-            return ((RecordingProxy)(object)proxy).Transmitted;
+            return (RecordingProxy)(object)proxy;
         }
 
         public class RecordingProxy : DispatchProxy
         {
             public IWinSCard Target;
             public readonly List<byte[]> Transmitted = new List<byte[]>();
+            /// <summary>
+            /// Flips a bit in the last data byte of the next command (before its Le byte).
+            /// </summary>
+            public bool CorruptNextCommand;
+            /// <summary>
+            /// Flips a bit in the last data byte of the next reply (before its status bytes).
+            /// </summary>
+            public bool CorruptNextReply;
 
             protected override object Invoke(MethodInfo method, object[] args)
             {
-                if (method.Name == nameof(IWinSCard.SCardTransmit))
+                if (method.Name != nameof(IWinSCard.SCardTransmit))
                 {
-                    Transmitted.Add(((byte[])args[2]).Take((int)(uint)args[3]).ToArray());
+                    return method.Invoke(Target, args);
                 }
-                return method.Invoke(Target, args);
+                var command = ((byte[])args[2]).Take((int)(uint)args[3]).ToArray();
+                if (CorruptNextCommand)
+                {
+                    command[command.Length - 2] ^= 0x01;
+                    args[2] = command;
+                    CorruptNextCommand = false;
+                }
+                Transmitted.Add(command);
+                var result = method.Invoke(Target, args);
+                if (CorruptNextReply)
+                {
+                    ((byte[])args[5])[(int)(uint)args[6] - 3] ^= 0x01;
+                    CorruptNextReply = false;
+                }
+                return result;
             }
         }
     }

@@ -389,7 +389,7 @@ namespace ChipEncoding.Cards.MifareDesfire
             // Fields come from fixed offsets: 0–13 single bytes, 14–20 seven bytes, 21–25 five
             // bytes, then bytes 26 and 27. A reply shorter than 28 bytes throws
             // IndexOutOfRangeException.
-            var version = new CardVersion(response.Data[0], response.Data[1], response.Data[2], response.Data[3], response.Data[4], response.Data[5], response.Data[6], response.Data[7], response.Data[8], response.Data[9], response.Data[10], response.Data[11], response.Data[12], response.Data[13], response.Data.Skip(14).Take(7).ToArray(), response.Data.Skip(21).Take(5).ToArray(), (response.Data[26] >> 4) * 10 + response.Data[26] & 0x0F, (response.Data[27] >> 4) * 10 + response.Data[27] & 0x0F);
+            var version = new CardVersion(response.Data[0], response.Data[1], response.Data[2], response.Data[3], response.Data[4], response.Data[5], response.Data[6], response.Data[7], response.Data[8], response.Data[9], response.Data[10], response.Data[11], response.Data[12], response.Data[13], response.Data.Skip(14).Take(7).ToArray(), response.Data.Skip(21).Take(5).ToArray(), (response.Data[26] >> 4) * 10 + (response.Data[26] & 0x0F), (response.Data[27] >> 4) * 10 + (response.Data[27] & 0x0F));
             return new Response<CardVersion, MifareDesfireResponseCode>(response.Status, version);
         }
 

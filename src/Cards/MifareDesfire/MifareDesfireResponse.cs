@@ -14,7 +14,10 @@ namespace ChipEncoding.Cards.MifareDesfire
         {
         }
 
-        public MifareDesfireResponse(MifareDesfireResponseCode status) : this(status, null)
+        /// <summary>
+        /// A status without data, such as an error.
+        /// </summary>
+        public MifareDesfireResponse(MifareDesfireResponseCode status) : this(status, new byte[0])
         {
         }
 
