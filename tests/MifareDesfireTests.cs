@@ -8,24 +8,27 @@ using static ChipEncoding.Cards.MifareDesfire.MifareDesfire;
 
 namespace ChipEncoding.Tests
 {
-    public class MifareDesfireTests : StandInTest
+    /// <summary>
+    /// A DESFire card on an SCM reader, through MifareDesfire.
+    /// </summary>
+    public abstract class MifareDesfireTest : StandInTest
     {
-        private static readonly byte[] Uid = { 0x04, 0x52, 0x6A, 0x1B, 0x3C, 0x4D, 0x80 };
-        private static readonly byte[] DesKey = new byte[16];
-        private static readonly byte[] TripleDes3KKey = new byte[24];
-        private static readonly byte[] AesKey = new byte[16];
+        protected static readonly byte[] Uid = { 0x04, 0x52, 0x6A, 0x1B, 0x3C, 0x4D, 0x80 };
+        protected static readonly byte[] DesKey = new byte[16];
+        protected static readonly byte[] TripleDes3KKey = new byte[24];
+        protected static readonly byte[] AesKey = new byte[16];
 
-        private readonly MifareDesfire Card;
-        private readonly ICardReader Reader;
-        private readonly IntPtr CardHandle;
+        protected readonly MifareDesfire Card;
+        protected readonly ICardReader Reader;
+        protected readonly IntPtr CardHandle;
 
-        public MifareDesfireTests()
+        protected MifareDesfireTest()
         {
             Reader = Connect(SCMName, new MifareDesfireCard(Uid), out CardHandle);
             Card = new MifareDesfire(Context, CardHandle, IntPtr.Zero, Reader);
         }
 
-        private static byte[] Key(byte value, int length = 16)
+        protected static byte[] Key(byte value, int length = 16)
         {
             return Enumerable.Range(value, length).Select(b => (byte)b).ToArray();
         }
@@ -33,12 +36,15 @@ namespace ChipEncoding.Tests
         /// <summary>
         /// Creates an application with two keys of the cipher and selects it.
         /// </summary>
-        private void CreateAndSelect(int applicationId, EncryptionMethod cipher)
+        protected void CreateAndSelect(int applicationId, EncryptionMethod cipher)
         {
             Assert.Equal(MifareDesfireResponseCode.OPERATION_OK, Card.CreateApplication(applicationId, KeySettings.AuthenticateWithApplicationMasterKey, true, true, true, true, 2, false, cipher));
             Assert.Equal(MifareDesfireResponseCode.OPERATION_OK, Card.SelectApplication(applicationId));
         }
+    }
 
+    public class MifareDesfireTests : MifareDesfireTest
+    {
         [Fact]
         public void AuthenticatesInEachModeAndRefusesAWrongKey()
         {

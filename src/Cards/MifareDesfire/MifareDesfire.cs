@@ -655,12 +655,12 @@ namespace ChipEncoding.Cards.MifareDesfire
             // the enums.
             FileType fileType = (FileType)response.Data[0];
             var communicationMode = (CommunicationMode)response.Data[1];
-            // Bytes 2 and 3 carry four access nibbles, read as: byte 3 high = read-and-write, byte
-            // 3 low = change settings, byte 2 high = read, byte 2 low = write.
-            var readAndWriteAccess = (FileAccessRights)(response.Data[3] >> 4);
-            var changeSettingsAccess = (FileAccessRights)(response.Data[3] & 0b1111);
-            var readAccess = (FileAccessRights)(response.Data[2] >> 4);
-            var writeAccess = (FileAccessRights)(response.Data[2] & 0b1111);
+            // Bytes 2 and 3 carry four access nibbles in ChangeFileSettings' order: byte 2 high =
+            // read-and-write, byte 2 low = change settings, byte 3 high = read, byte 3 low = write.
+            var readAndWriteAccess = (FileAccessRights)(response.Data[2] >> 4);
+            var changeSettingsAccess = (FileAccessRights)(response.Data[2] & 0b1111);
+            var readAccess = (FileAccessRights)(response.Data[3] >> 4);
+            var writeAccess = (FileAccessRights)(response.Data[3] & 0b1111);
             FileSettings fileSetting = null;
             if (fileType == FileType.StandardFile || fileType == FileType.BackupFile)
             {
@@ -676,8 +676,8 @@ namespace ChipEncoding.Cards.MifareDesfire
                 int lowerLimit = response.Data[4] + (response.Data[5] << 8) + (response.Data[6] << 16) + (response.Data[7] << 24);
                 int upperLimit = response.Data[8] + (response.Data[9] << 8) + (response.Data[10] << 16) + (response.Data[11] << 24);
                 int value = response.Data[12] + (response.Data[13] << 8) + (response.Data[14] << 16) + (response.Data[15] << 24);
-                // Only a byte equal to 1 counts as enabled; any other value gives false.
-                bool limitedCreditEnabled = response.Data[16] == 1;
+                // Bit 0 is limited credit; bit 1 (free GetValue) does not matter here.
+                bool limitedCreditEnabled = (response.Data[16] & 0x01) != 0;
                 fileSetting = new FileSettings(fileType, communicationMode, readAndWriteAccess, changeSettingsAccess, readAccess, writeAccess, lowerLimit, upperLimit, value, limitedCreditEnabled);
             }
             else if (fileType == FileType.LinearRecord || fileType == FileType.CyclicRecord)
@@ -795,8 +795,8 @@ namespace ChipEncoding.Cards.MifareDesfire
             var commandAction = GetWriteCommandAction(communicationMode);
 
             // Encrypt and AttachMac both need the session key, so they fail early without one;
-            // Plain proceeds without a session.
-            if (commandAction != CommandAction.None && _currentSession == null)
+            // Plain (UpdateMacIfNewAuth) proceeds without a session.
+            if (commandAction != CommandAction.UpdateMacIfNewAuth && _currentSession == null)
             {
                 return MifareDesfireResponseCode.AUTHENTICATION_ERROR;
             }
