@@ -336,13 +336,9 @@ namespace ChipEncoding.Stubs
         private byte[] WriteData(byte code, byte[] data)
         {
             byte status;
-            var file = FindFile(data, -7, out status, StandardFile, BackupFile);
-            byte[] plain = null;
-            if (file != null)
-            {
-                status = CommandData(code, data.Take(7).ToArray(), data.Skip(7).ToArray(), file, ReadInt(data, 4, 3), out plain);
-            }
-            if (status != OperationOk)
+            byte[] plain;
+            var file = FindWrittenFile(code, data, 7, out plain, out status, StandardFile, BackupFile);
+            if (file == null)
             {
                 return Frame(status);
             }
@@ -370,13 +366,9 @@ namespace ChipEncoding.Stubs
         private byte[] ChangeValue(byte code, byte[] data)
         {
             byte status;
-            var file = FindFile(data, -1, out status, ValueFile);
-            byte[] plain = null;
-            if (file != null)
-            {
-                status = CommandData(code, data.Take(1).ToArray(), data.Skip(1).ToArray(), file, 4, out plain);
-            }
-            if (status != OperationOk)
+            byte[] plain;
+            var file = FindWrittenFile(code, data, 1, out plain, out status, ValueFile);
+            if (file == null)
             {
                 return Frame(status);
             }
@@ -411,13 +403,9 @@ namespace ChipEncoding.Stubs
         private byte[] WriteRecord(byte code, byte[] data)
         {
             byte status;
-            var file = FindFile(data, -7, out status, LinearRecordFile, CyclicRecordFile);
-            byte[] plain = null;
-            if (file != null)
-            {
-                status = CommandData(code, data.Take(7).ToArray(), data.Skip(7).ToArray(), file, ReadInt(data, 4, 3), out plain);
-            }
-            if (status != OperationOk)
+            byte[] plain;
+            var file = FindWrittenFile(code, data, 7, out plain, out status, LinearRecordFile, CyclicRecordFile);
+            if (file == null)
             {
                 return Frame(status);
             }
@@ -508,9 +496,23 @@ namespace ChipEncoding.Stubs
         }
 
         /// <summary>
-        /// The data of a write command as the file's mode secures it: with a MAC, enciphered with a
-        /// CRC (both need a session), or plain.
+        /// Finds the file of a write command, a header and then the data as the file's mode
+        /// secures it: with a MAC, enciphered with a CRC (both need a session), or plain. The
+        /// header is the file number and, for data and records, offset and length; a value is 4
+        /// bytes. Returns null, with the status, where the file or its data fails.
         /// </summary>
+        private DesfireFile FindWrittenFile(byte code, byte[] data, int headerLength, out byte[] plain, out byte status, params byte[] types)
+        {
+            plain = null;
+            var file = FindFile(data, -headerLength, out status, types);
+            if (file != null)
+            {
+                var length = headerLength == 1 ? 4 : ReadInt(data, 4, 3);
+                status = CommandData(code, data.Take(headerLength).ToArray(), data.Skip(headerLength).ToArray(), file, length, out plain);
+            }
+            return status == OperationOk ? file : null;
+        }
+
         private byte CommandData(byte code, byte[] header, byte[] payload, DesfireFile file, int length, out byte[] plain)
         {
             plain = null;
