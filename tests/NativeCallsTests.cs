@@ -8,11 +8,9 @@ namespace ChipEncoding.Tests
         [Fact]
         public void ControlCodesPackDeviceTypeFunctionMethodAndAccess()
         {
-            var winIOCtl = new NativeWinIOCtl();
-
-            Assert.Equal(0x310004u, winIOCtl.SCARD_CTL_CODE(1));
-            Assert.Equal(0x313520u, winIOCtl.SCARD_CTL_CODE(3400));
-            Assert.Equal(0x0022C00Bu, winIOCtl.CTL_CODE(0x22, 0x2, 3, 3));
+            Assert.Equal(0x310004u, Native.WinIOCtl.SCARD_CTL_CODE(1));
+            Assert.Equal(0x313520u, Native.WinIOCtl.SCARD_CTL_CODE(3400));
+            Assert.Equal(0x0022C00Bu, Native.WinIOCtl.CTL_CODE(0x22, 0x2, 3, 3));
         }
 
         [Fact]
