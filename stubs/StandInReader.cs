@@ -94,7 +94,7 @@ namespace ChipEncoding.Stubs
                 case 0xCA:
                     return card == null ? Status(NoCard) : Reply(card.AnticollisionUID, Success);
                 case 0x82:
-                    return LoadKey(p1, p2, data);
+                    return LoadKey(p2, data);
                 case 0x86:
                     return classicCard == null ? Status(NoCard) : Authenticate(classicCard, data);
                 case 0xB0:
@@ -171,7 +171,7 @@ namespace ChipEncoding.Stubs
         /// <summary>
         /// The key slot is P2 on OMNIKEY, P2 less 0x60 on SCM and P2 divided by 16 on CrazyWriter.
         /// </summary>
-        private byte[] LoadKey(byte p1, byte p2, byte[] key)
+        private byte[] LoadKey(byte p2, byte[] key)
         {
             var slot = Family == ReaderFamily.OmniKey ? p2 : Family == ReaderFamily.SCM ? p2 - 0x60 : p2 >> 4;
             if (slot < 0 || slot >= _loadedKeys.Length)
