@@ -342,7 +342,8 @@ namespace ChipEncoding
                 }
                 else
                 {
-                    paddingCounter = 0;
+                    // A byte that breaks the run may itself start a new one.
+                    paddingCounter = data[i] == paddingValues[0] ? 1 : 0;
                 }
             }
 

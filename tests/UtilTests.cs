@@ -68,6 +68,8 @@ namespace ChipEncoding.Tests
             Assert.Equal(new byte[] { 0x11 }, Util.RemovePadding(new byte[] { 0x11, 0x80, 0x00, 0x00 }, 0x80, 0x00));
             Assert.Equal(new byte[] { 0x11, 0x80, 0x12 }, Util.RemovePadding(new byte[] { 0x11, 0x80, 0x12 }, 0x80, 0x00));
             Assert.Equal(new byte[] { 0x11 }, Util.RemovePadding(new byte[] { 0x11, 0x00, 0x00 }));
+            Assert.Equal(Util.HexStringToByteArray("11 22 80"), Util.RemovePadding(Util.HexStringToByteArray("11 22 80 80 00"), 0x80, 0x00));
+            Assert.Equal(Util.HexStringToByteArray("5A 80 00"), Util.RemovePadding(Util.HexStringToByteArray("5A 80 00 80"), 0x80, 0x00));
         }
 
         [Fact]
