@@ -355,7 +355,7 @@ namespace ChipEncoding.Stubs
         {
             byte status;
             var file = FindFile(data, 1, out status, ValueFile);
-            return file == null ? Frame(status) : Answer(OperationOk, LittleEndian(file.Committed.Value, 4), ReplyMode.MacIfNewAuthentication);
+            return file == null ? Frame(status) : Answer(OperationOk, LittleEndian(file.Committed.Value, 4), ReadReplyMode(file));
         }
 
         /// <summary>

@@ -809,8 +809,9 @@ namespace ChipEncoding.Cards.MifareDesfire
         public Response<int, MifareDesfireResponseCode> GetValue(byte fileNumber, CommunicationMode communicationMode, FileAccessRights readAccess)
         {
             byte[] data = new byte[] { fileNumber };
-            // The reply MAC is checked under an ISO or AES session before the value is read.
-            var response = SendCommand(CommandAction.UpdateMacIfNewAuth, ResponseAction.VerifyMacIfNewAuth, CommandCode.GET_VALUE, data);
+            // As in ReadData, the reply is MAC-checked or deciphered as the file's mode and read
+            // right ask before the value is read.
+            var response = SendCommand(CommandAction.UpdateMacIfNewAuth, GetReadResponseAction(communicationMode, readAccess), CommandCode.GET_VALUE, data);
 
             if (response.Status != MifareDesfireResponseCode.OPERATION_OK)
             {
