@@ -93,17 +93,17 @@ namespace ChipEncoding
 
                 // Build Wiegand 26 data
                 var data = (uint)(payload << 1);
-                // Shifting left by one frees bit 0. The upper-half parity goes into bit 0 and the
-                // lower-half parity into bit 31, while bits 25 to 30 stay zero. In the example,
-                // 0x010003 << 1 is 0x020006, which becomes 0x80020007 and is returned as 80 02 00
-                // 07.
+                // Shifting left by one frees bit 0. The upper-half parity goes into bit 25, the
+                // first bit of the 26-bit frame, and the lower-half parity into bit 0, its last,
+                // while bits 26 to 31 stay zero. In the example, 0x010003 << 1 is 0x020006, which
+                // becomes 0x02020007 and is returned as 02 02 00 07.
                 if(evenParityBit == true)
                 {
-                    data |= 0x00000001;
+                    data |= 0x02000000;
                 }
                 if(oddParityBit == true)
                 {
-                    data |= 0x80000000;
+                    data |= 0x00000001;
                 }
 
                 // Return as byte array

@@ -28,8 +28,11 @@ namespace ChipEncoding.Tests
         [Fact]
         public void Wiegand26PacksSiteCodeIdAndParityBits()
         {
-            // payload 0x010003: upper half has one set bit (parity into bit 0), lower half two (parity into bit 31)
-            Assert.Equal(new byte[] { 0x80, 0x02, 0x00, 0x07 }, Util.Data.Wiegand26(3, 1));
+            // payload 0x010003: upper half has one set bit (parity into bit 25), lower half two (parity into bit 0)
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x07 }, Util.Data.Wiegand26(3, 1));
+            // only one parity bit is set in each: the upper-half one, then the lower-half one
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x02 }, Util.Data.Wiegand26(1, 1));
+            Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x07 }, Util.Data.Wiegand26(3, 0));
             // payload 0x030001: upper half even, lower half odd, so neither parity bit is set
             Assert.Equal(new byte[] { 0x00, 0x06, 0x00, 0x02 }, Util.Data.Wiegand26(1, 3));
             // ID and site code are cut to 16 and 8 bits
