@@ -50,7 +50,6 @@ namespace ChipEncoding.Stubs
         /// </summary>
         private enum ReplyMode
         {
-            Plain,
             MacIfNewAuthentication,
             Mac,
             Encrypted

@@ -110,12 +110,15 @@ namespace ChipEncoding.Stubs
                     FollowCommandMac(code, data);
                     return Answer(OperationOk, _selected.Files.Keys.ToArray(), ReplyMode.MacIfNewAuthentication);
                 case 0x61:
-                    return Answer(OperationOk, _selected.Files.Values.Where(file => file.IsoFileId != null).SelectMany(file => LittleEndian(file.IsoFileId.Value, 2)).ToArray(), ReplyMode.Plain);
+                    FollowCommandMac(code, data);
+                    return Answer(OperationOk, _selected.Files.Values.Where(file => file.IsoFileId != null).SelectMany(file => LittleEndian(file.IsoFileId.Value, 2)).ToArray(), ReplyMode.MacIfNewAuthentication);
                 case 0xF5:
+                    FollowCommandMac(code, data);
                     return GetFileSettings(data);
                 case 0x5F:
                     return ChangeFileSettings(data);
                 case 0xDF:
+                    FollowCommandMac(code, data);
                     return DeleteFile(data);
                 case 0xBD:
                     FollowCommandMac(code, data);
@@ -278,7 +281,7 @@ namespace ChipEncoding.Stubs
             {
                 settings = settings.Concat(LittleEndian(file.Size, 3));
             }
-            return Answer(OperationOk, settings.ToArray(), ReplyMode.Plain);
+            return Answer(OperationOk, settings.ToArray(), ReplyMode.MacIfNewAuthentication);
         }
 
         /// <summary>
@@ -306,7 +309,7 @@ namespace ChipEncoding.Stubs
             {
                 _selected.Files.Remove(data[0]);
             }
-            return Frame(status);
+            return Answer(status, new byte[0], ReplyMode.MacIfNewAuthentication);
         }
 
         /// <summary>

@@ -618,9 +618,9 @@ namespace ChipEncoding.Cards.MifareDesfire
 
         public Response<int[], MifareDesfireResponseCode> GetIsoFileIDs()
         {
-            // A plain single-frame command: the loop below gathers extra frames itself and applies
-            // no MAC handling to them.
-            var response = SendCommand(CommandCode.GET_ISO_FILE_IDS, new byte[] { });
+            // A plain command: under an ISO or AES session PrepareCommand computes the command MAC
+            // to keep the IV in step. The loop below gathers extra frames itself.
+            var response = SendCommand(CommandCode.GET_ISO_FILE_IDS, PrepareCommand(CommandCode.GET_ISO_FILE_IDS, new byte[] { }, new byte[] { }, CommandAction.UpdateMacIfNewAuth));
 
             var data = new List<byte>(response.Data);
             while (response.Status == MifareDesfireResponseCode.ADDITIONAL_FRAME)
@@ -629,9 +629,13 @@ namespace ChipEncoding.Cards.MifareDesfire
                 data.AddRange(response.Data);
             }
 
+            // As in SendCommand, the frames joined have their reply MAC checked and removed under
+            // an ISO or AES session, and an error leaves no data.
+            response = ProcessResponse(response.Status, data.ToArray(), ResponseAction.VerifyMacIfNewAuth);
+            data = new List<byte>(response.Data);
+
             // Each ISO file ID is 2 bytes, little-endian: 0x00, 0x3F gives 0x3F00. The status is
-            // the one from the last frame, and IDs are parsed from whatever bytes arrived even
-            // when it is an error.
+            // the one from the last frame.
             int[] resultFileIds = new int[data.Count / 2];
             for (int i = 0; i < resultFileIds.Length; i++)
             {
@@ -643,8 +647,9 @@ namespace ChipEncoding.Cards.MifareDesfire
 
         public Response<FileSettings, MifareDesfireResponseCode> GetFileSettings(byte fileNumber)
         {
-            // Single-frame command with no session MAC step on either side.
-            var response = SendCommand(CommandCode.GET_FILE_SETTINGS, new byte[] { fileNumber });
+            // Under an ISO or AES session the command MAC keeps the IV in step and the reply MAC
+            // is checked and removed, as for GetFileIDs.
+            var response = SendCommand(CommandAction.UpdateMacIfNewAuth, ResponseAction.VerifyMacIfNewAuth, CommandCode.GET_FILE_SETTINGS, new byte[] { fileNumber });
 
             if (response.Status != MifareDesfireResponseCode.OPERATION_OK)
             {
@@ -766,9 +771,9 @@ namespace ChipEncoding.Cards.MifareDesfire
 
         public MifareDesfireResponseCode DeleteFile(byte fileId)
         {
-            // Plain single frame. Under an ISO or AES session no MAC is computed or checked, so
-            // the session IV is not advanced.
-            var response = SendCommand(CommandCode.DELETE_FILE, new byte[] { fileId });
+            // Plain command. Under an ISO or AES session the command MAC is computed and the reply
+            // MAC checked, so the session IV advances as the card's does.
+            var response = SendCommand(CommandAction.UpdateMacIfNewAuth, ResponseAction.VerifyMacIfNewAuth, CommandCode.DELETE_FILE, new byte[] { fileId });
 
             return response.Status;
         }
