@@ -86,14 +86,15 @@ namespace ChipEncoding.Tests
         }
 
         [Fact]
-        public void PlainWriteToAFreeAccessFileNeedsNoSession()
+        public void FreeAccessFileIsWrittenAndChangedWithoutASession()
         {
             CreateAndSelect(0x000100, EncryptionMethod.AES);
-            Card.CreateStandardDataFile(1, CommunicationMode.Plain, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, Key0, 8);
+            Card.CreateStandardDataFile(1, CommunicationMode.Plain, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, 8);
 
             Assert.Equal(MifareDesfireResponseCode.OPERATION_OK, Card.WriteData(1, 2, new byte[] { 1, 2, 3 }, CommunicationMode.Plain));
             Assert.Equal(new byte[] { 0, 0, 1, 2, 3, 0, 0, 0 }, Card.ReadData(1, 0, 8, CommunicationMode.Plain, FileAccessRights.FreeAccess).Data);
             Assert.Equal(MifareDesfireResponseCode.AUTHENTICATION_ERROR, Card.WriteData(1, 0, new byte[] { 1 }, CommunicationMode.Mac));
+            Assert.Equal(MifareDesfireResponseCode.OPERATION_OK, Card.ChangeFileSettings(1, CommunicationMode.Mac, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess, FileAccessRights.FreeAccess));
         }
 
         [Theory]

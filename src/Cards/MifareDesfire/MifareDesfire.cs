@@ -701,20 +701,21 @@ namespace ChipEncoding.Cards.MifareDesfire
 
         public MifareDesfireResponseCode ChangeFileSettings(byte fileNumber, CommunicationMode communicationMode, FileAccessRights readAccess, FileAccessRights writeAccess, FileAccessRights readAndWriteAccess, FileAccessRights changeSettingsAccess)
         {
-            // Requires a session: the CMAC step below dereferences _currentSession without a null
-            // check. In this payload the first access byte holds read-and-write (high nibble) and
-            // change settings (low nibble), and the second holds read (high) and write (low).
+            // Without a session (a file with free change access) the command goes out plain and
+            // the card's status comes back unchecked. In this payload the first access byte holds
+            // read-and-write (high nibble) and change settings (low nibble), and the second holds
+            // read (high) and write (low).
             byte[] data = new byte[] { fileNumber, (byte)communicationMode, (byte)(((byte)readAndWriteAccess << 4) | (byte)changeSettingsAccess), (byte)(((byte)readAccess << 4) | (byte)writeAccess) };
 
             // We process this response with the CMAC, because apparently some cards respond with an error code the payload and a second byte 0x00 at the end
-            _currentSession.CMAC(CommandCode.CHANGE_FILE_SETTINGS, data);
+            _currentSession?.CMAC(CommandCode.CHANGE_FILE_SETTINGS, data);
             // The MAC computed just above is not sent. Computing it advances the session IV, so
             // the card's reply can be checked against the right chaining value.
             var response = SendCommand(CommandCode.CHANGE_FILE_SETTINGS, data);
-            bool isCmacValid = _currentSession.IsCmacValid(response.Status, response.Data);
+            bool isCmacValid = _currentSession == null || _currentSession.IsCmacValid(response.Status, response.Data);
             // A bad MAC only counts on OPERATION_OK under an ISO or AES session. Legacy sessions
             // and error statuses return the card's status unchanged.
-            if (response.Status == MifareDesfireResponseCode.OPERATION_OK && !_currentSession.IsBackwardsCompatible && !isCmacValid)
+            if (response.Status == MifareDesfireResponseCode.OPERATION_OK && !isCmacValid && !_currentSession.IsBackwardsCompatible)
             {
                 return MifareDesfireResponseCode.INTEGRITY_ERROR;
             }
