@@ -118,6 +118,12 @@ namespace ChipEncoding.Tests
                 Assert.Equal(MifareDesfireResponseCode.BOUNDARY_ERROR, Card.ReadData(file, 100, 21, communicationMode, Key0).Status);
                 Assert.Equal(MifareDesfireResponseCode.BOUNDARY_ERROR, Card.WriteData(file, 30, data, communicationMode));
             }
+
+            // Under ISO and AES sessions the CRC32 of these bytes ends in a zero byte, which is no
+            // padding.
+            var checksumEndsInZero = new byte[] { 1, 1, 204 };
+            Card.WriteData((byte)CommunicationMode.Encyphered, 0, checksumEndsInZero, CommunicationMode.Encyphered);
+            Assert.Equal(checksumEndsInZero, Card.ReadData((byte)CommunicationMode.Encyphered, 0, 3, CommunicationMode.Encyphered, Key0).Data);
         }
 
         [Theory]

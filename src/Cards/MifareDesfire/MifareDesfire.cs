@@ -1090,27 +1090,24 @@ namespace ChipEncoding.Cards.MifareDesfire
             {
                 // Decryption uses the session IV; in ISO and AES modes it leaves the last
                 // ciphertext block as the new IV.
-                data = _currentSession.Decrypt(data);
-                data = Util.RemovePadding(data, 0x00);
+                byte[] deciphered = _currentSession.Decrypt(data);
                 // Checksum length: 2 bytes of CRC16 in legacy mode, 4 bytes of CRC32 otherwise,
-                // taken from the end after trailing zero bytes are removed.
+                // first taken from the end after trailing zero bytes are removed. The checksum may
+                // itself end in zero bytes, so while it does not match, one more of the removed
+                // bytes is given back.
                 int checkSumSize = _currentSession.AuthenticationMode == AuthenticationMode.BackwardsCompatible ? 2 : 4;
-                byte[] crc = data.Skip(data.Length - checkSumSize).ToArray();
-                data = data.Take(data.Length - checkSumSize).ToArray();
+                for (int length = Util.RemovePadding(deciphered, 0x00).Length; ; length++)
+                {
+                    byte[] crc = deciphered.Skip(length - checkSumSize).Take(checkSumSize).ToArray();
+                    data = deciphered.Take(length - checkSumSize).ToArray();
 
-                if (_currentSession.AuthenticationMode == AuthenticationMode.BackwardsCompatible)
-                {
-                    byte[] calculatedCrc = Crc16(data);
-                    if (!calculatedCrc.SequenceEqual(crc))
-                    {
-                        return new MifareDesfireResponse(MifareDesfireResponseCode.INTEGRITY_ERROR);
-                    }
-                }
-                else
-                {
                     // Outside legacy mode the CRC32 covers the data followed by the status byte.
-                    byte[] calculatedCrc = Crc32(data.Concat(new byte[] { (byte)status }));
-                    if (!calculatedCrc.SequenceEqual(crc))
+                    byte[] calculatedCrc = _currentSession.AuthenticationMode == AuthenticationMode.BackwardsCompatible ? Crc16(data) : Crc32(data.Concat(new byte[] { (byte)status }));
+                    if (calculatedCrc.SequenceEqual(crc))
+                    {
+                        break;
+                    }
+                    else if (length >= deciphered.Length)
                     {
                         return new MifareDesfireResponse(MifareDesfireResponseCode.INTEGRITY_ERROR);
                     }
