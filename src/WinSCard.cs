@@ -94,7 +94,7 @@ namespace ChipEncoding .NativeCalls
             SCARD_S_SUCCESS                   = 0x00000000,
             ERROR_INVALID_HANDLE              = 0x00000006,
             ERROR_BAD_COMMAND                 =          22,
-            ERROR_BROKEN_PIPE                 =         265,
+            ERROR_BROKEN_PIPE                 =         109,
             SCARD_E_BAD_SEEK                  = 0x80100029,
             SCARD_E_CANCELLED                 = 0x80100002,
             SCARD_E_CANT_DISPOSE              = 0x8010000E,
@@ -313,13 +313,15 @@ namespace ChipEncoding .NativeCalls
 
         /// <summary>
         /// Reports the ReaderState value, the active protocol and the ATR for a connected handle;
-        /// pcbAtrLen passes in the size of pbAtr and receives the ATR length.
+        /// pcbAtrLen passes in the size of pbAtr and receives the ATR length. The reader names
+        /// come back as in SCardListReaders, one byte buffer of null-terminated names, with
+        /// readerNamesLength passing in its size and receiving the length.
         /// </summary>
         [DllImport("WinScard.dll", EntryPoint = "SCardStatus")]
         internal static extern Result SCardStatus(
                         IntPtr hCard,
-                        [Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr, SizeParamIndex = 2)] string[] readerNames,
-                        [Out] uint readerNamesLength,
+                        byte[] readerNames,
+                        ref uint readerNamesLength,
                         ref uint pdwState,
                         ref uint pdwProtocol,
                         byte[] pbAtr,

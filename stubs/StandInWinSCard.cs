@@ -189,7 +189,7 @@ namespace ChipEncoding.Stubs
             throw new NotSupportedException();
         }
 
-        public WinSCard.Result SCardStatus(IntPtr hCard, string[] readerNames, uint readerNamesLength, ref uint pdwState, ref uint pdwProtocol, byte[] pbAtr, ref uint pcbAtrLen)
+        public WinSCard.Result SCardStatus(IntPtr hCard, byte[] readerNames, ref uint readerNamesLength, ref uint pdwState, ref uint pdwProtocol, byte[] pbAtr, ref uint pcbAtrLen)
         {
             throw new NotSupportedException();
         }

@@ -34,7 +34,7 @@ namespace ChipEncoding.NativeCalls
 
         WinSCard.Result SCardEndTransaction(IntPtr hCard, UInt32 dwDisposition);
 
-        WinSCard.Result SCardStatus(IntPtr hCard, String[] readerNames, UInt32 readerNamesLength, ref UInt32 pdwState, ref UInt32 pdwProtocol, Byte[] pbAtr, ref UInt32 pcbAtrLen);
+        WinSCard.Result SCardStatus(IntPtr hCard, Byte[] readerNames, ref UInt32 readerNamesLength, ref UInt32 pdwState, ref UInt32 pdwProtocol, Byte[] pbAtr, ref UInt32 pcbAtrLen);
 
         WinSCard.Result SCardTransmit(IntPtr cardHandle, WinSCard.SCARD_IO_REQUEST sendPCI, byte[] sendBuffer, UInt32 sendBufferLength,
            WinSCard.SCARD_IO_REQUEST receivePCI, byte[] receiveBuffer, ref UInt32 receiveBufferLength);

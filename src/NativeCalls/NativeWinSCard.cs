@@ -58,9 +58,9 @@ namespace ChipEncoding.NativeCalls
             return WinSCard.SCardEndTransaction(hCard, dwDisposition);
         }
 
-        public WinSCard.Result SCardStatus(IntPtr hCard, string[] readerNames, uint readerNamesLength, ref uint pdwState, ref uint pdwProtocol, byte[] pbAtr, ref uint pcbAtrLen)
+        public WinSCard.Result SCardStatus(IntPtr hCard, byte[] readerNames, ref uint readerNamesLength, ref uint pdwState, ref uint pdwProtocol, byte[] pbAtr, ref uint pcbAtrLen)
         {
-            return WinSCard.SCardStatus(hCard, readerNames, readerNamesLength, ref pdwState, ref pdwProtocol, pbAtr, ref pcbAtrLen);
+            return WinSCard.SCardStatus(hCard, readerNames, ref readerNamesLength, ref pdwState, ref pdwProtocol, pbAtr, ref pcbAtrLen);
         }
 
         public WinSCard.Result SCardTransmit(IntPtr cardHandle, WinSCard.SCARD_IO_REQUEST sendPCI, byte[] sendBuffer, uint sendBufferLength,
