@@ -618,25 +618,14 @@ namespace ChipEncoding.Cards.MifareDesfire
 
         public Response<int[], MifareDesfireResponseCode> GetIsoFileIDs()
         {
-            // A plain command: under an ISO or AES session PrepareCommand computes the command MAC
-            // to keep the IV in step. The loop below gathers extra frames itself.
-            var response = SendCommand(CommandCode.GET_ISO_FILE_IDS, PrepareCommand(CommandCode.GET_ISO_FILE_IDS, new byte[] { }, new byte[] { }, CommandAction.UpdateMacIfNewAuth));
+            // Sent like GetFileIDs: extra frames are gathered, and under an ISO or AES session the
+            // command MAC keeps the IV in step and the reply MAC is checked and removed.
+            var response = SendCommand(CommandAction.UpdateMacIfNewAuth, ResponseAction.VerifyMacIfNewAuth, CommandCode.GET_ISO_FILE_IDS);
+            var data = response.Data;
 
-            var data = new List<byte>(response.Data);
-            while (response.Status == MifareDesfireResponseCode.ADDITIONAL_FRAME)
-            {
-                response = SendCommand(CommandCode.GET_NEXT_FRAME, new byte[] { });
-                data.AddRange(response.Data);
-            }
-
-            // As in SendCommand, the frames joined have their reply MAC checked and removed under
-            // an ISO or AES session, and an error leaves no data.
-            response = ProcessResponse(response.Status, data.ToArray(), ResponseAction.VerifyMacIfNewAuth);
-            data = new List<byte>(response.Data);
-
-            // Each ISO file ID is 2 bytes, little-endian: 0x00, 0x3F gives 0x3F00. The status is
-            // the one from the last frame.
-            int[] resultFileIds = new int[data.Count / 2];
+            // Each ISO file ID is 2 bytes, little-endian: 0x00, 0x3F gives 0x3F00. An error
+            // leaves no data and so no IDs.
+            int[] resultFileIds = new int[data.Length / 2];
             for (int i = 0; i < resultFileIds.Length; i++)
             {
                 resultFileIds[i] = data[i * 2] + (data[i * 2 + 1] << 8);
