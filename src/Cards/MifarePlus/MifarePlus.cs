@@ -339,7 +339,6 @@ namespace ChipEncoding.Cards.MifarePlus
 
         private MifarePlusResponse Authenticate1(SpecialKeyType specialKeyType)
         {
-            var commandCode = (int)CommandCode.AUTHENTICATE_1;
             byte[] bytes =
             {
                 // param1: the key to authenticate with
@@ -354,12 +353,11 @@ namespace ChipEncoding.Cards.MifarePlus
 
             // Goes through the params overload, so the frame is 0x70 followed by the four bytes
             // above.
-            return SendCommand((CommandCode)commandCode, bytes);
+            return SendCommand(CommandCode.AUTHENTICATE_1, bytes);
         }
 
         private MifarePlusResponse Authenticate1(int sectorID, SectorKeyType sectorKeyType)
         {
-            var commandCode = (int)CommandCode.AUTHENTICATE_1;
             // The key number for sector 3 with KEY_B is 3 * 2 + 1 = 7. A cast to byte keeps only
             // the low 8 bits.
             byte[] bytes =
@@ -373,7 +371,7 @@ namespace ChipEncoding.Cards.MifarePlus
                 0x01,
                 0x00
             };
-            return SendCommand((CommandCode)commandCode, bytes);
+            return SendCommand(CommandCode.AUTHENTICATE_1, bytes);
         }
 
         private MifarePlusResponse NextAuthenticate(int sectorID, SectorKeyType sectorKeyType)
