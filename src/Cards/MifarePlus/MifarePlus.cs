@@ -425,10 +425,9 @@ namespace ChipEncoding.Cards.MifarePlus
             // The command IV is built from the counters before this write advances them.
             var encryptedData = Encryption.EncryptAES_CBC(_currentTransaction.EncryptionKey, _currentTransaction.CommandInitializationVector, data);
 
-            // 0xA1 is the WRITE_ENCRYPTED_WITH_MAC code. The counter is cast to short and
-            // BitConverter turns it into 2 bytes in host byte order. The same applies to the
-            // 2-byte address.
-            byte[] commandCodeBytes = { 0xA1 };
+            // The counter is cast to short and BitConverter turns it into 2 bytes in host byte
+            // order. The same applies to the 2-byte address.
+            byte[] commandCodeBytes = { (byte)CommandCode.WRITE_ENCRYPTED_WITH_MAC };
             // Write counter, transaction identifier, block number & data encrypted
             var writeCommandMAC = Util.ConcatenateBytes(commandCodeBytes,
                 BitConverter.GetBytes((short)_currentTransaction.WriteCounter),
@@ -484,9 +483,8 @@ namespace ChipEncoding.Cards.MifarePlus
 
             var absoluteBlock = AbsoluteBlockNumber(sector, block);
 
-            // 0x31 is the READ_ENCRYPTED_WITH_MAC code. blockCount is sent as one byte, so only
-            // its low 8 bits count.
-            byte[] commandCodeBytes = { 0x31 };
+            // blockCount is sent as one byte, so only its low 8 bits count.
+            byte[] commandCodeBytes = { (byte)CommandCode.READ_ENCRYPTED_WITH_MAC };
             var readCommandMAC = Util.ConcatenateBytes(commandCodeBytes,
                 BitConverter.GetBytes((short)_currentTransaction.ReadCounter),
                 _currentTransaction.TransactionIdentifier,
@@ -639,7 +637,7 @@ namespace ChipEncoding.Cards.MifarePlus
             {
                 // If the normal path throws, the bare COMMIT_PERSONALIZATION byte goes through
                 // WrapAndTransmitData instead. An exception there propagates.
-                byte[] commandBytes = { 0xAA };
+                byte[] commandBytes = { (byte)CommandCode.COMMIT_PERSONALIZATION };
                 MifarePlusResponse response = _cardReader.WrapAndTransmitData<MifarePlusResponse>(_cardHandle, _context, commandBytes);
                 return response.Status;
             }
