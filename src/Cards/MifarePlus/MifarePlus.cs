@@ -689,9 +689,7 @@ namespace ChipEncoding.Cards.MifarePlus
             mac.DoFinal(result, 0);
 
             // Keeps the bytes at indices 1, 3, …, 15, which gives an 8-byte MAC.
-            var result_ = result.Where((byte b, int index) => index % 2 == 1);
-
-            return result_.ToArray();
+            return result.Where((byte b, int index) => index % 2 == 1).ToArray();
         }
 
         private bool VerifyMAC(IEnumerable<byte> mac, IEnumerable<byte> key, IEnumerable<byte> data)
