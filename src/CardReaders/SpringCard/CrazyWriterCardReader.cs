@@ -60,9 +60,9 @@ namespace ChipEncoding.CardReaders.SpringCard {
 
         public override MifareClassicResponse AuthenticateWithCard(IntPtr cardHandle, IntPtr context, byte absoluteBlockNumber, byte keyType) {
             // data consists of a tlv with a byte[2] value which is the block number followed by key type/ blank flag
-            var loadKeyData = new byte[] { 0x01, 0x00, absoluteBlockNumber, (byte)(0x60 + keyType), 0x00, };
+            var authenticationData = new byte[] { 0x01, 0x00, absoluteBlockNumber, (byte)(0x60 + keyType), 0x00, };
 
-            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.AUTHENTICATE, 0x00, 0x00, loadKeyData);
+            var response = SendReaderApdu<CrazyWriterCardReaderResponse>(cardHandle, context, CardReader.Iso7816_4CommandCode.AUTHENTICATE, 0x00, 0x00, authenticationData);
             return TranslateResponse(response);
         }
 
