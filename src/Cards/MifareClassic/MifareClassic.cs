@@ -139,7 +139,7 @@ namespace ChipEncoding.Cards.MifareClassic {
             return GetSectorTrailerData(accessConfiguration.KeyA, accessConfiguration.KeyB, accessConfiguration.BlockAccessConditions[0], accessConfiguration.BlockAccessConditions[1], accessConfiguration.BlockAccessConditions[2], accessConfiguration.TrailerAccessCondition, accessConfiguration.GeneralPurposeByte);
         }
 
-        public static byte[] GetSectorTrailerData(IEnumerable<byte> keyA, IEnumerable<byte> keyB, MifareUtil.BlockAccessCondition firstBlocksAccess, MifareUtil.BlockAccessCondition secondBlocksAccess, MifareUtil.BlockAccessCondition thirdBlocksAcces, MifareUtil.TrailerAccessCondition trailerAccess, byte generalPurposeByte) {
+        public static byte[] GetSectorTrailerData(IEnumerable<byte> keyA, IEnumerable<byte> keyB, MifareUtil.BlockAccessCondition firstBlocksAccess, MifareUtil.BlockAccessCondition secondBlocksAccess, MifareUtil.BlockAccessCondition thirdBlocksAccess, MifareUtil.TrailerAccessCondition trailerAccess, byte generalPurposeByte) {
             // Each condition value is read as three flag bits, 1 for C1, 2 for C2 and 4 for C3.
             // For example, value 5 sets C1 and C3 and clears C2.
             const int c1 = 0x1;
@@ -153,9 +153,9 @@ namespace ChipEncoding.Cards.MifareClassic {
             bool secondBlockC2 = ((int)secondBlocksAccess & c2) > 0;
             bool secondBlockC3 = ((int)secondBlocksAccess & c3) > 0;
 
-            bool thirdBlockC1 = ((int)thirdBlocksAcces & c1) > 0;
-            bool thirdBlockC2 = ((int)thirdBlocksAcces & c2) > 0;
-            bool thirdBlockC3 = ((int)thirdBlocksAcces & c3) > 0;
+            bool thirdBlockC1 = ((int)thirdBlocksAccess & c1) > 0;
+            bool thirdBlockC2 = ((int)thirdBlocksAccess & c2) > 0;
+            bool thirdBlockC3 = ((int)thirdBlocksAccess & c3) > 0;
 
             bool trailerBlockC1 = ((int)trailerAccess & c1) > 0;
             bool trailerBlockC2 = ((int)trailerAccess & c2) > 0;

@@ -593,7 +593,7 @@ namespace ChipEncoding.Cards.MifarePlus
             int sector,
             MifareUtil.BlockAccessCondition firstBlocksAccess,
             MifareUtil.BlockAccessCondition secondBlocksAccess,
-            MifareUtil.BlockAccessCondition thirdBlocksAcces,
+            MifareUtil.BlockAccessCondition thirdBlocksAccess,
             MifareUtil.TrailerAccessCondition trailerAccess,
             byte generalPurposeByte,
             bool firstBlocksPlainCommunicationAllowed,
@@ -607,7 +607,7 @@ namespace ChipEncoding.Cards.MifarePlus
             var accessData = MifarePlusUtil.GetSectorTrailerData(
                 firstBlocksAccess,
                 secondBlocksAccess,
-                thirdBlocksAcces,
+                thirdBlocksAccess,
                 trailerAccess,
                 generalPurposeByte,
                 firstBlocksPlainCommunicationAllowed,

@@ -51,7 +51,7 @@ namespace ChipEncoding.Cards.MifarePlus
         public static Byte[] GetSectorTrailerData(
             MifareUtil.BlockAccessCondition firstBlocksAccess,
             MifareUtil.BlockAccessCondition secondBlocksAccess,
-            MifareUtil.BlockAccessCondition thirdBlocksAcces,
+            MifareUtil.BlockAccessCondition thirdBlocksAccess,
             MifareUtil.TrailerAccessCondition trailerAccess,
             Byte generalPurposeByte,
             bool firstBlocksPlainCommunicationAllowed,
@@ -79,9 +79,9 @@ namespace ChipEncoding.Cards.MifarePlus
             var secondBlockIsR010 = ((byte)secondBlocksAccess & blockBit1) > 0;
             var secondBlockIsR001 = ((byte)secondBlocksAccess & blockBit2) > 0;
 
-            var thirdBlockIsR100 = ((byte)thirdBlocksAcces & blockBit0) > 0;
-            var thirdBlockIsR010 = ((byte)thirdBlocksAcces & blockBit1) > 0;
-            var thirdBlockIsR001 = ((byte)thirdBlocksAcces & blockBit2) > 0;
+            var thirdBlockIsR100 = ((byte)thirdBlocksAccess & blockBit0) > 0;
+            var thirdBlockIsR010 = ((byte)thirdBlocksAccess & blockBit1) > 0;
+            var thirdBlockIsR001 = ((byte)thirdBlocksAccess & blockBit2) > 0;
             
             var trailerBlockIsR100 = ((byte)trailerAccess & blockBit0) > 0;
             var trailerBlockIsR010 = ((byte)trailerAccess & blockBit1) > 0;
