@@ -442,7 +442,7 @@ namespace ChipEncoding.Cards.MifareDesfire
             // The key is zero-padded to a multiple of 24 bytes (16 becomes 24), and the version
             // byte follows, so a 16-byte key gives 25 bytes before checksum, padding and
             // encryption.
-            byte[] data = Util.ConcatenateBytes(key.PadToNearestMultipleOf(24, 0x00), new[] { (byte)keyVersion });
+            byte[] data = Util.ConcatenateBytes(key.PadToNearestMultipleOf(24, 0x00), new[] { keyVersion });
 
             return SendCommand(CommandAction.Encrypt, ResponseAction.VerifyMacIfNewAuth, CommandCode.SET_CONFIGURATION, header, data).Status;
         }
