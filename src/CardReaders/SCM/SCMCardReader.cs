@@ -67,7 +67,7 @@ namespace ChipEncoding.CardReaders.SCM
                 0x00, // reserved
                 absoluteBlockNumber, // block number
                 (byte) (0x60 + keyType), // key type: key A/B value
-                keyType // key averaging: key A or key B value
+                keyType // key number: key A or key B value
             };
             var response = SendReaderApdu<SCMCardReaderResponse>(cardHandle, context, Iso7816_4CommandCode.AUTHENTICATE, 0x00,
                 0x00, authenticationData);
